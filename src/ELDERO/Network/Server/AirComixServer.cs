@@ -4,10 +4,9 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
-using SharpCompress.Archive;
+using SharpCompress.Archives;
 using System.Drawing;
 using System.Drawing.Imaging;
-using ELDERO.HTTP;
 using ELDERO.MiniDB;
 
 namespace ELDERO.Network.Server
@@ -295,7 +294,7 @@ namespace ELDERO.Network.Server
                         return null;
                     foreach (IArchiveEntry entry in archive.Entries)
                     {
-                        string filePath = entry.FilePath;
+                        string filePath = entry.Key;
                         // Only entries under the requested inner folder are listed. After the
                         // prefix is stripped, the next character must be a separator, so "sub"
                         // does not match "subway/x.jpg".
@@ -492,7 +491,7 @@ namespace ELDERO.Network.Server
                 {
                     // Entry names are normalised to '/' without a leading slash so they can be
                     // compared with the inner path taken from the URL.
-                    string name = entry.FilePath.Replace('\\', '/').TrimStart('/');
+                    string name = entry.Key.Replace('\\', '/').TrimStart('/');
                     if (name == internalPath)
                     {
                         // MemoryStream takes an int capacity, so entries over 2 GB are refused
@@ -577,7 +576,7 @@ namespace ELDERO.Network.Server
                     if (entry.IsDirectory)
                         continue;
 
-                    string filePath = entry.FilePath.Replace('\\', '/').TrimStart('/');
+                    string filePath = entry.Key.Replace('\\', '/').TrimStart('/');
 
                     if (internalPath.Length > 0)
                     {
@@ -614,7 +613,7 @@ namespace ELDERO.Network.Server
                         continue;
                     
                     // the case where no first-level directory is found.
-                    string filePath = entry.FilePath;
+                    string filePath = entry.Key;
                     if (IsImageFile(filePath))
                     {
                         using (var fileMemoryStream = new MemoryStream((int)entry.Size))

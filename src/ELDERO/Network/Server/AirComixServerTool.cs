@@ -203,7 +203,7 @@ namespace ELDERO.Network.Server
 
             try
             {
-                string reqString = string.Format("http://pin-service.example:13579/{0}", requestName);
+                string reqString = string.Format("http://{0}/{1}", Environment.GetEnvironmentVariable("PIN_SERVER") ?? "pin-service.example:13579", requestName);
 
                 if (args != null && args.Length > 0)
                 {
@@ -266,7 +266,7 @@ namespace ELDERO.Network.Server
             StreamReader reader = null;
             try
             {
-                string reqString = string.Format("http://pin-service.example:13579/{0}", requestName);
+                string reqString = string.Format("http://{0}/{1}", Environment.GetEnvironmentVariable("PIN_SERVER") ?? "pin-service.example:13579", requestName);
 
                 if (args != null && args.Length > 0)
                 {

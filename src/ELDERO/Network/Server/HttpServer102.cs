@@ -64,7 +64,7 @@ namespace ELDERO.Network.Server {
             response200Length = response200.Length;
         }
         private static void EchoResponder(HttpClient102 client) {
-            TaskEx.Delay(10).ContinueWith((dummy) => {
+            Task.Delay(10).ContinueWith((dummy) => {
                 client.Response(client.Body);
             });
         }
@@ -613,7 +613,7 @@ namespace ELDERO.Network.Server {
         private async void ServerThread() {
             while(started) {
                 try {
-                    await TaskEx.Delay(50);
+                    await Task.Delay(50);
                     Counter102.Increment("HelperLoop");
                     KillZombies();
                     KillSleepers();

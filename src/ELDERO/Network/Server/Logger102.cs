@@ -42,7 +42,7 @@ namespace ELDERO.Network.Server
             }
 
             // Console writes finish synchronously, so an already completed task is returned.
-            return TaskEx.FromResult(0);
+            return Task.FromResult(0);
         }
 
         static DateTime dailyLogDate = DateTime.MinValue;
