@@ -9,7 +9,7 @@ namespace BackEnd.Tests
     public class HttpServerTests
     {
         [Fact]
-        public void EchoesPostBodyAndClosesOnZeroContentLength()
+        public void EchoesBodiesAndClosesWhenResponderFails()
         {
             var server = new HttpServer102();
             // An AirComixServer made earlier in the process replaces the default responder.
@@ -22,7 +22,11 @@ namespace BackEnd.Tests
                 var reply = Site.Send(port, "POST / HTTP/1.1\r\nContent-Length: 5\r\n\r\nhello");
                 Assert.Equal(200, reply.Status);
                 Assert.Equal("hello", reply.Text);
-                Assert.Equal(0, Site.Send(port, "POST / HTTP/1.1\r\nContent-Length: 0\r\n\r\n").Status);
+                reply = Site.Send(port, "POST / HTTP/1.1\r\nContent-Length: 0\r\n\r\n");
+                Assert.Equal(200, reply.Status);
+                Assert.Equal("", reply.Text);
+                server.SetResponder(client => { throw new InvalidOperationException(); });
+                Assert.Equal(0, Site.Send(port, "GET / HTTP/1.1\r\n\r\n").Status);
             }
             finally
             {

@@ -41,9 +41,9 @@ namespace BackEnd.Tests
             {
                 site.Start();
                 var list = JObject.Parse(site.Get("/Comics?json").Text);
-                Assert.Equal(new[] { "book.cbz", "sub" }, list["Directories"].ToObject<string[]>().OrderBy(name => name));
+                Assert.Equal(new[] { "book.7z", "book.cbz", "sub" }, list["Directories"].ToObject<string[]>().OrderBy(name => name));
                 Assert.Equal(new[] { "a.png" }, list["Files"].ToObject<string[]>());
-                Assert.Equal(new[] { "a.png", "book.cbz", "sub" }, site.Get("/Comics").Text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(name => name));
+                Assert.Equal(new[] { "a.png", "book.7z", "book.cbz", "sub" }, site.Get("/Comics").Text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(name => name));
             }
         }
 
@@ -57,6 +57,8 @@ namespace BackEnd.Tests
                 var inner = JObject.Parse(site.Get("/Comics/book.cbz/inner?json").Text);
                 Assert.Empty(inner["Directories"]);
                 Assert.Equal(new[] { "p2.png" }, inner["Files"].ToObject<string[]>());
+                // A 7z archive lists its folders as entries of their own, named without a slash.
+                Assert.Equal("p2.png\n", site.Get("/Comics/book.7z/inner").Text);
             }
         }
 

@@ -44,7 +44,8 @@ namespace BackEnd.Tests
 
     /// <summary>
     /// A temporary current directory holding Comics/ (a.png 200x100 red|blue, notes.txt,
-    /// sub/b.png, book.cbz with p1.png and inner/p2.png) and, when given, options.json.
+    /// sub/b.png, book.cbz with p1.png and inner/p2.png, book.7z with p1.png, the folder inner and
+    /// inner/p2.png) and, when given, options.json.
     /// </summary>
     public class Site : IDisposable
     {
@@ -65,6 +66,7 @@ namespace BackEnd.Tests
                     using (var stream = zip.CreateEntry(entry.Item1).Open())
                         stream.Write(entry.Item2, 0, entry.Item2.Length);
             }
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Site).Assembly.Location), "book.7z"), Path.Combine(Comics, "book.7z"));
             Directory.SetCurrentDirectory(Root);
             if (options != null)
                 File.WriteAllText("options.json", options);

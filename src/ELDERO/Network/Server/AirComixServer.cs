@@ -72,10 +72,10 @@ namespace ELDERO.Network.Server
             supportedZipTable.Add(".zip", "zip");
             supportedZipTable.Add(".rar", "rar");
             supportedZipTable.Add(".cbr", "rar");
-            supportedZipTable.Add(".7zip", "7zip");
+            supportedZipTable.Add(".7z", "7zip");
             supportedZipTable.Add(".tar", "tar");
-            supportedZipTable.Add(".gzip", "gzip");
-            supportedZipTable.Add(".bzip2", "bzip2");
+            supportedZipTable.Add(".gz", "gzip");
+            supportedZipTable.Add(".bz2", "bzip2");
 
             // Each client buffer is about 16 MB, which lets a whole page image be held in one
             // response.
@@ -304,6 +304,8 @@ namespace ELDERO.Network.Server
                                 continue;
 
                             filePath = filePath.Remove(0, internalPath.Length);
+                            if(filePath.Length == 0)
+                                continue;
                             char firstChar = filePath[0];
                             if(firstChar != PathSeparatorArray[0] && firstChar != PathSeparatorArray[1])
                                 continue;
@@ -598,7 +600,9 @@ namespace ELDERO.Network.Server
                         using (var fileMemoryStream = new MemoryStream((int)entry.Size))
                         {
                             entry.WriteTo(fileMemoryStream);
-                            return Image.FromStream(fileMemoryStream);
+                            fileMemoryStream.Position = 0;
+                            using (Image image = Image.FromStream(fileMemoryStream))
+                                return new Bitmap(image);
                         }
                     }
                 }
@@ -619,7 +623,9 @@ namespace ELDERO.Network.Server
                         using (var fileMemoryStream = new MemoryStream((int)entry.Size))
                         {
                             entry.WriteTo(fileMemoryStream);
-                            return Image.FromStream(fileMemoryStream);
+                            fileMemoryStream.Position = 0;
+                            using (Image image = Image.FromStream(fileMemoryStream))
+                                return new Bitmap(image);
                         }
                     }
                 }

@@ -224,7 +224,7 @@ namespace ELDERO.Network.Server
                         sb.Append("=");
                         if (i + 1 < args.Length)
                         {
-                            sb.Append(args[i + 1]);
+                            sb.Append(Uri.EscapeDataString(args[i + 1]));
                         }
                     }
 
@@ -287,7 +287,7 @@ namespace ELDERO.Network.Server
                         sb.Append("=");
                         if (i + 1 < args.Length)
                         {
-                            sb.Append(args[i + 1]);
+                            sb.Append(Uri.EscapeDataString(args[i + 1]));
                         }
                     }
 

@@ -296,12 +296,12 @@ namespace ELDERO.Network.Server {
             }
             try {
                 // The responder owns the reply from here and must call one of the Response
-                // methods. An exception is only counted and logged, so the socket stays open until
-                // the timeout sweep disposes it.
+                // methods. An exception is counted and logged, and the connection is closed.
                 responder(this);
             } catch(Exception e2) {
                 Counter102.Increment("Exception");
                 Logger102.WriteLine("{0} in {1}", e2, rawUrl);
+                Close();
             }
         }
         private int IndexOfBytePattern(byte[] buffer, int offset, int count, byte[] pattern) {
@@ -384,10 +384,10 @@ namespace ELDERO.Network.Server {
                     return false;
                 }
                 var length = header.Substring(index, index2 - index);
-                Int32.TryParse(length, out contentLength);
-                // A Content-Length that is present but zero, negative or unparsable rejects the
-                // request, even though a missing header is accepted as an empty body.
-                if(contentLength <= 0) {
+                bool parsed = Int32.TryParse(length, out contentLength);
+                // A Content-Length that is negative or unparsable rejects the request; zero, like a
+                // missing header, is an empty body.
+                if(parsed == false || contentLength < 0) {
                     return false;
                 }
                 // The whole request must fit in the single per-client buffer, because the body is

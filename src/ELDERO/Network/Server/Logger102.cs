@@ -95,7 +95,7 @@ namespace ELDERO.Network.Server
             prefix = Dns.GetHostEntry(Dns.GetHostName())
                         .AddressList
                         .FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork)
-                        .ToString();
+                        ?.ToString();
 
             asyncFlusher = FlushToDailyLogFile;
         }
