@@ -7,16 +7,16 @@ namespace ELDERO.Network.Server
 {
     class Counter
     {
-        public long sum;      //(0)
-        public long count;    //(1)
+        public long sum;
+        public long count;
         public double average { get {
             {
                 long localSum = Interlocked.Exchange(ref sum, 0);
                 long localCount = Interlocked.Exchange(ref count, 0);
                 if (localCount > 0)     
-                    return (double)localSum / localCount;   //(2)
+                    return (double)localSum / localCount;
                 else    
-                    return 0;   //(3)
+                    return 0;
             }
         }}
     }
@@ -56,7 +56,7 @@ namespace ELDERO.Network.Server
             lastReportingTime = DateTime.MinValue;
             recentReportList = new List<Dictionary<string, long>>();
 
-            foreach (FieldInfo f in typeof(CounterNames).GetFields())   //(1)
+            foreach (FieldInfo f in typeof(CounterNames).GetFields())
             {
                 string countername = (string)f.GetValue(null);
                 AddCounter(countername);
@@ -70,52 +70,52 @@ namespace ELDERO.Network.Server
             foreach (string key in counterTable.Keys)                   
             {
                 Counter counter = counterTable[key];
-                if (counter.count > 0)                                  //(1)
+                if (counter.count > 0)
                 {
                     localReport[key] = counter.average.ToString("0.00");
                 }
-                else                                                    //(2)
+                else
                 {
                     localReport[key] = counter.sum.ToString();
                 }
             }
-            localReport["NowTick"] = DateTime.Now.Ticks.ToString();     //(3)
-            return localReport;                                         //(4)
+            localReport["NowTick"] = DateTime.Now.Ticks.ToString();
+            return localReport;
         }
 
         public static void AddCounter(string key)                   
         {
-            counterTable[key] = new Counter();                      //(1)
+            counterTable[key] = new Counter();
         }
         public static void Accumulate(string key, long value)      
         {
-            Interlocked.Add(ref counterTable[key].sum, value);      //(1)
-            Interlocked.Increment(ref counterTable[key].count);     //(2)
+            Interlocked.Add(ref counterTable[key].sum, value);
+            Interlocked.Increment(ref counterTable[key].count);
         }
 
         public static void Increment(string key)                    
         {
-            Interlocked.Increment(ref counterTable[key].sum);       //(1)
+            Interlocked.Increment(ref counterTable[key].sum);
         }
 
         public static void Add(string key, long value)              
         {
-            Interlocked.Add(ref counterTable[key].sum, value);      //(1)
+            Interlocked.Add(ref counterTable[key].sum, value);
         }
 
         public static void Set(string key, long value)              
         {
-            counterTable[key].sum = value;                          //(1)
+            counterTable[key].sum = value;
         }
 
         public static long GetValue(string key)                     
         {
-            return counterTable[key].sum;                           //(1)
+            return counterTable[key].sum;
         }
 
         public static double GetAverage(string key)                
         {
-            return counterTable[key].average;                       //(1)
+            return counterTable[key].average;
         }
 
 
