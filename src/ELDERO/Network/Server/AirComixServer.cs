@@ -40,7 +40,7 @@ namespace ELDERO.Network.Server
             get
             {
                 // Megabytes here are decimal: 1,000,000 bytes.
-                return Counter102.GetValue("WriteByte") / (double)1000000;
+                return Counter102.GetValue(CounterNames.WriteByte) / (double)1000000;
             }
         }
 

@@ -124,21 +124,21 @@ namespace ELDERO.Network.Server {
         }
         public void Recycle() {
             if(sentBytes > 0) {
-                Counter102.Add("WriteByte", sentBytes);
-                Counter102.Increment("Response");
+                Counter102.Add(CounterNames.WriteByte, sentBytes);
+                Counter102.Increment(CounterNames.Response);
             }
             if(receivedBytes > 0) {
-                Counter102.Add("ReadByte", receivedBytes);
-                Counter102.Increment("Receive");
+                Counter102.Add(CounterNames.ReadByte, receivedBytes);
+                Counter102.Increment(CounterNames.Receive);
             }
             if(receiveTime > 0) {
-                Counter102.Accumulate("ReceiveTime", receiveTime);
+                Counter102.Accumulate(CounterNames.ReceiveTime, receiveTime);
             }
             if(responseTime > 0) {
-                Counter102.Accumulate("ResponseTime", responseTime);
+                Counter102.Accumulate(CounterNames.ResponseTime, responseTime);
             }
             if(headerParsed) {
-                Counter102.Increment("Header");
+                Counter102.Increment(CounterNames.Header);
             }
             receivedBytes = 0;
             receiveTime = 0;
@@ -153,7 +153,7 @@ namespace ELDERO.Network.Server {
             getValues = null;
             headerValues = null;
             queryString = null;
-            Counter102.Accumulate("RecycleTime", watch.ElapsedMilliseconds);
+            Counter102.Accumulate(CounterNames.RecycleTime, watch.ElapsedMilliseconds);
         }
         public int ReceivedBytes {
             get {
@@ -299,7 +299,7 @@ namespace ELDERO.Network.Server {
                 // methods. An exception is counted and logged, and the connection is closed.
                 responder(this);
             } catch(Exception e2) {
-                Counter102.Increment("Exception");
+                Counter102.Increment(CounterNames.Exception);
                 Logger102.WriteLine("{0} in {1}", e2, rawUrl);
                 Close();
             }
@@ -614,15 +614,15 @@ namespace ELDERO.Network.Server {
             while(started) {
                 try {
                     await Task.Delay(50);
-                    Counter102.Increment("HelperLoop");
+                    Counter102.Increment(CounterNames.HelperLoop);
                     KillZombies();
                     KillSleepers();
-                    Counter102.Set("ClientPool", clientPool.Count);
-                    Counter102.Set("ConnectedClient", connectedClientQueue.Count);
-                    Counter102.Set("TimeoutedClient", timeoutedClientQueue.Count);
+                    Counter102.Set(CounterNames.ClientPool, clientPool.Count);
+                    Counter102.Set(CounterNames.ConnectedClient, connectedClientQueue.Count);
+                    Counter102.Set(CounterNames.TimeoutedClient, timeoutedClientQueue.Count);
                     await Logger102.FlushAsync();
                 } catch(Exception e) {
-                    Counter102.Increment("Exception");
+                    Counter102.Increment(CounterNames.Exception);
                     Logger102.WriteException(e);
                 }
             }
@@ -672,7 +672,7 @@ namespace ELDERO.Network.Server {
                     item.Recycle();
                     clientPool.Enqueue(item);
                 } else if(item.ReceiveTimeouted) {
-                    Counter102.Increment("Timeout");
+                    Counter102.Increment(CounterNames.Timeout);
                     item.Timeout();
                     timeoutedClientQueue.Enqueue(item);
                 } else {
@@ -742,7 +742,7 @@ namespace ELDERO.Network.Server {
             return false;
         }
         private void OnAccepted(object sender, SocketAsyncEventArgs e) {
-            Counter102.Increment("Connection");
+            Counter102.Increment(CounterNames.Connection);
             Socket listenSocket = e.AcceptSocket;
             if(e.SocketError != SocketError.Success) {
                 listenSocket.Close();
@@ -755,7 +755,7 @@ namespace ELDERO.Network.Server {
                 // still get a newly allocated client, which later joins the pool through Recycle,
                 // so the pool can grow past clientPoolSize.
                 if(limitConcurrentClient && IsSuperSocket(listenSocket) == false) {
-                    Counter102.Increment("Kick");
+                    Counter102.Increment(CounterNames.Kick);
                     listenSocket.Close();
                     PostAccept(e);
                     return;
