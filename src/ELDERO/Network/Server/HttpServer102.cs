@@ -15,7 +15,7 @@ namespace ELDERO.Network.Server {
         static int response200Length;
         static byte[] crlfbytes = new byte[] { (byte)'\r', (byte)'\n' };
         static byte[] crlf2bytes = new byte[] { (byte)'\r', (byte)'\n', (byte)'\r', (byte)'\n' };
-        static string[] httpHeaderSeparotor = new[] { ": " };
+        static string[] httpHeaderSeparator = new[] { ": " };
         static char[] equalSeparator = new[] { '=' };
         static char[] crlfSeparator = new[] { '\r', '\n' };
         static char[] ampSeparator = new[] { '&' };
@@ -97,7 +97,7 @@ namespace ELDERO.Network.Server {
             if(string.IsNullOrEmpty(this.header) == false) {
                 var entries = header.Split(crlfSeparator, StringSplitOptions.RemoveEmptyEntries);
                 foreach(var entry in entries) {
-                    var sp = entry.Split(httpHeaderSeparotor, 2, StringSplitOptions.RemoveEmptyEntries);
+                    var sp = entry.Split(httpHeaderSeparator, 2, StringSplitOptions.RemoveEmptyEntries);
                     string key = sp[0];
                     string value = string.Empty;
                     if(sp.Length > 1) {
@@ -743,9 +743,9 @@ namespace ELDERO.Network.Server {
         }
         private void OnAccepted(object sender, SocketAsyncEventArgs e) {
             Counter102.Increment(CounterNames.Connection);
-            Socket listenSocket = e.AcceptSocket;
+            Socket acceptSocket = e.AcceptSocket;
             if(e.SocketError != SocketError.Success) {
-                listenSocket.Close();
+                acceptSocket.Close();
                 PostAccept(e);
                 return;
             }
@@ -754,15 +754,15 @@ namespace ELDERO.Network.Server {
                 // An empty pool normally rejects the connection. Addresses on the prefix list
                 // still get a newly allocated client, which later joins the pool through Recycle,
                 // so the pool can grow past clientPoolSize.
-                if(limitConcurrentClient && IsSuperSocket(listenSocket) == false) {
+                if(limitConcurrentClient && IsSuperSocket(acceptSocket) == false) {
                     Counter102.Increment(CounterNames.Kick);
-                    listenSocket.Close();
+                    acceptSocket.Close();
                     PostAccept(e);
                     return;
                 }
                 client = new HttpClient102(clientBufferSize);
             }
-            client.Connected(listenSocket);
+            client.Connected(acceptSocket);
             // The client is queued before the first receive is posted, so the timeout sweep covers
             // it even if the receive completes or fails immediately.
             connectedClientQueue.Enqueue(client);
