@@ -31,7 +31,7 @@ namespace ELDERO.Network.Server
                 // This guards against division by zero before any full hour has elapsed.
                 if (ElapsedHours == 0)
                     return 0;
-                return TotalPages / (double)ElapsedHours;
+                return TotalPages / ElapsedHours;
             }
         }
 
@@ -50,7 +50,7 @@ namespace ELDERO.Network.Server
             {
                 if (ElapsedHours == 0)
                     return 0;
-                return TotalMega / (double)ElapsedHours;
+                return TotalMega / ElapsedHours;
             }
         }
 
@@ -515,7 +515,6 @@ namespace ELDERO.Network.Server
         byte[] GetImageBytes(HttpClient102 client, string absolutePath)
         {
             MemoryStream stream = null;
-            MemoryStream unzippedStream = null;
             // Archive membership is decided by an "ext/" pattern in the path. Anything else is
             // read straight from disk.
             bool isZippedFile = IsZippedFile(absolutePath);
@@ -526,8 +525,7 @@ namespace ELDERO.Network.Server
                     return File.ReadAllBytes(absolutePath);
                 }
 
-                if (stream == null)
-                    stream = GetUnzippedStream(absolutePath);
+                stream = GetUnzippedStream(absolutePath);
 
                 if (stream != null)
                     return stream.ToArray();
@@ -542,8 +540,6 @@ namespace ELDERO.Network.Server
             {
                 if (stream != null)
                     stream.Close();
-                if (unzippedStream != null)
-                    unzippedStream.Close();
             }
         }
 

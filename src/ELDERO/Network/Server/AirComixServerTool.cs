@@ -86,7 +86,7 @@ namespace ELDERO.Network.Server
                     foreach (UnicastIPAddressInformation addr in ipProps.UnicastAddresses)
                     {
                         string curAddr = addr.Address.ToString();
-                        if (curAddr.ToString().StartsWith("192"))
+                        if (curAddr.StartsWith("192"))
                         {
                             return curAddr;
                         }
@@ -239,9 +239,9 @@ namespace ELDERO.Network.Server
 
                 return response.StatusCode;
             }
-            catch (Exception ex2)
+            catch (Exception e)
             {
-                Console.WriteLine(ex2);
+                Console.WriteLine(e);
             }
             finally
             {
@@ -304,9 +304,9 @@ namespace ELDERO.Network.Server
                 
                 return reader.ReadToEnd();
             }
-            catch (Exception ex2)
+            catch (Exception e)
             {
-                Console.WriteLine(ex2);
+                Console.WriteLine(e);
             }
             finally
             {
